@@ -9,6 +9,7 @@ using Unity.Entities;
 using UnityEngine;
 
 new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+Plugin.FlankStrength.Value = 0.5f;   // off by default; set as a user would in the config file
 Game.StartBattle(40f);
 var units = new[] { Team.Red, Team.Blue }.SelectMany(team =>
 {

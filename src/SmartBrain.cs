@@ -502,11 +502,15 @@ namespace SmarterAI
                 _sepCache = sep; _avoidCache = avoid;
             }
 
-            if (_sepCache.sqrMagnitude <= 0.0025f && _avoidCache.sqrMagnitude <= 0.0025f)
+            // Flanking: beyond FlankMinDistance each brain swings out to its own side.
+            Vector3 flank = dist > Plugin.FlankMinDistance.Value
+                ? Vector3.Cross(Vector3.up, toTarget) * (_flankSide * Plugin.FlankStrength.Value) : Vector3.zero;
+            if (_sepCache.sqrMagnitude <= 0.0025f && _avoidCache.sqrMagnitude <= 0.0025f && flank.sqrMagnitude <= 0.0025f)
             { _headingSmoothed = toTarget; return; }
             Vector3 desired = _avoidCache.sqrMagnitude > 0.0025f
                 ? toTarget * 0.35f + _avoidCache * Plugin.ObstacleWeight.Value + _sepCache * Plugin.SeparationWeight.Value
                 : toTarget + _sepCache * Plugin.SeparationWeight.Value;
+            desired += flank;
             desired.y = 0f;
             if (desired.sqrMagnitude < 0.001f) return;
 
