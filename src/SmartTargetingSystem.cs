@@ -64,18 +64,18 @@ namespace SmarterAI
                 // Hysteresis: switch only for a clear gain, or when the current target is gone.
                 if (best == Entity.Null || best == current || bestScore <= currentScore + Plugin.SwitchMargin.Value) continue;
 
-                if (EntityManager.HasComponent<BeingTargetedBy>(current))
-                {
-                    var old = EntityManager.GetComponentData<BeingTargetedBy>(current);
-                    old.Value -= 1f;
-                    EntityManager.SetComponentData(current, old);
-                }
-                var now = EntityManager.GetComponentData<BeingTargetedBy>(best);
-                now.Value += 1f;
-                EntityManager.SetComponentData(best, now);
+                if (EntityManager.HasComponent<BeingTargetedBy>(current)) AddAiming(current, -1f);
+                AddAiming(best, 1f);
                 EntityManager.SetComponentData(self, new HasTargetTag { Target = best });
                 Plugin.Dbg("[SmarterAI] melee entity " + self.Index + " retargets to " + best.Index);
             }
+        }
+
+        void AddAiming(Entity target, float delta)
+        {
+            var aiming = EntityManager.GetComponentData<BeingTargetedBy>(target);
+            aiming.Value += delta;
+            EntityManager.SetComponentData(target, aiming);
         }
     }
 }

@@ -224,8 +224,8 @@ namespace UnityEngine
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
-            foreach (var layerName in layerNames)
-                if (NameToLayer(layerName) >= 0) mask |= 1 << NameToLayer(layerName);
+            foreach (int layer in layerNames.Select(NameToLayer))
+                if (layer >= 0) mask |= 1 << layer;
             return mask;
         }
     }

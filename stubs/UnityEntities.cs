@@ -132,7 +132,9 @@ namespace Unity.Entities
 
     public abstract class ComponentSystem : ScriptBehaviourManager
     {
-        public EntityManager EntityManager { get { return world.GetOrCreateManager<EntityManager>(); } }
+        EntityManager _entityManager;
+
+        public EntityManager EntityManager { get { return _entityManager ?? (_entityManager = world.GetOrCreateManager<EntityManager>()); } }
 
         protected ComponentGroup GetComponentGroup(params ComponentType[] componentTypes)
         {
