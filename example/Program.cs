@@ -1,5 +1,5 @@
 // The host's part: BepInEx loads the plug-in, the game sets up a battle of two small
-// armies and plays eight seconds, printing twice a second what each unit does.
+// armies and plays ten seconds, printing twice a second what each unit does.
 using System;
 using System.Linq;
 using Landfall.TABS;
@@ -20,7 +20,7 @@ var units = new[] { Team.Red, Team.Blue }.SelectMany(team =>
 }).ToArray();
 
 var entities = World.Active.GetOrCreateManager<EntityManager>();
-for (int frame = 1; frame <= 400; frame++)
+for (int frame = 1; frame <= 500; frame++)
 {
     PlayerLoop.RunFrame();
     foreach (var unit in units) Game.Drive(unit);
