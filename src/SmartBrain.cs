@@ -9,7 +9,7 @@ using UnityEngine;
 namespace SmarterAI
 {
     /// <summary>
-    /// Per-unit steering override attached to the melee subject.
+    /// Per-unit steering override attached to every unit.
     /// </summary>
     public class SmartBrain : MonoBehaviour
     {
@@ -50,7 +50,7 @@ namespace SmarterAI
                 $"mount={_isMount} ranged={IsRanged()}");
             _brainCount++;
             // Each brain gets a stable, differing side preference from its instance id, so a
-            // crowd of forward-guards flanks/strafes to both sides instead of all piling one way.
+            // crowd of units flanks/strafes to both sides instead of all piling one way.
             int id = GetInstanceID();
             _flankSide = (id % 3) - 1 >= 0 ? 1f : -1f;
             _strafeSide = (id % 2 == 0) ? 1f : -1f;
@@ -73,7 +73,7 @@ namespace SmarterAI
             return false;
         }
 
-        // Shared with HoldFire so the two can't drift out of sync.
+        // Shared with SetAttackTargetPatch so the two can't drift out of sync.
         private float GetAttackRange() { return RangedHelper.GetAttackRange(_unit, _api); }
 
         // Ranged unit that still carries a throwing / melee backup weapon.
@@ -117,7 +117,7 @@ namespace SmarterAI
         }
 
         /// <summary>True when the unit's weapon has reloaded — ready to fire. Ranged units
-        /// keep stock targeting while this holds and only kite while reloading (#43-12).</summary>
+        /// keep stock targeting while this holds and only kite while reloading.</summary>
         private bool WeaponReady()
         {
             Weapon w = null;
@@ -131,7 +131,7 @@ namespace SmarterAI
         }
 
         /// <summary>True while kiting/turning/awaiting — excludes the vanilla AttackManager so it
-        /// can't write the attack model or fire at the unit's browsed target (#43-15).</summary>
+        /// can't write the attack model or fire at the unit's current target.</summary>
         public bool SuppressAttack => _flee == FleeState.Fleeing || _flee == FleeState.TurnBack;
 
         // Angle between the unit's facing and a world direction (both flattened to XZ).
@@ -305,7 +305,7 @@ namespace SmarterAI
                 // Start fleeing — needs a reachable safe spot away from the enemy.
                 // Kite trigger: only while NOT ready to fire. Once the weapon has
                 // reloaded, stop fleeing and let stock AI enforce its own kite
-                // while shooting (#43-12) instead of running away empty.
+                // while shooting instead of running away empty.
                 if (_flee == FleeState.None && inside && !WeaponReady())
                 {
                     RefreshFleeDestination(myPos, _closestEnemyPos);
@@ -466,7 +466,7 @@ namespace SmarterAI
             // Within melee reach → leave stock AI pathing alone. The vanilla engage model
             // already walks melee units to ~range and they should stand shoulder-to-shoulder
             // there; cohesion across units missing each other's asymmetric dims was pulling
-            // them off their target into a wider ring of non-overlapping pairs (#41-5/#42-6).
+            // them off their target into a wider ring of non-overlapping pairs.
             float attackReach = GetAttackRange();
             if (dist <= attackReach + 1f) { _sepCache = Vector3.zero; _avoidCache = Vector3.zero; _headingSmoothed = toTarget; return; }
 
