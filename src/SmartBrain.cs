@@ -1,9 +1,6 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.AI;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace SmarterAI
@@ -58,8 +55,7 @@ namespace SmarterAI
 
         private bool IsMount()
         {
-            if (_isMount) return true;
-            return false;
+            return _isMount;
         }
 
         private bool IsRanged()
@@ -234,7 +230,7 @@ namespace SmarterAI
             return _hasSpeedOverride;
         }
 
-        private static void Heartbeat(SmartBrain self)
+        private static void Heartbeat()
         {
             if (Time.time < _nextHeartbeat) return;
             _nextHeartbeat = Time.time + 5f;
@@ -263,7 +259,7 @@ namespace SmarterAI
         private void ComputeInner()
         {
             _hasDirOverride = false; _hasSpeedOverride = false;
-            Heartbeat(this);
+            Heartbeat();
             if (!Plugin.Enabled.Value) return;
             if (_unit == null || _data == null || _api == null) return;
             if (_data.Dead || !_api.Active || _api.IsRemotelyControlled || _api.IsPossessed) return;
@@ -308,9 +304,8 @@ namespace SmarterAI
                 // while shooting instead of running away empty.
                 if (_flee == FleeState.None && inside && !WeaponReady())
                 {
-                    RefreshFleeDestination(myPos, _closestEnemyPos);
                     _nextDestCheck = 0f;                 // force a fresh raycast this start frame
-                    RefreshFleeDestination(myPos, _closestEnemyPos);   // (re)check the destination
+                    RefreshFleeDestination(myPos, _closestEnemyPos);   // check the destination
                     if (_fleeDestValid)
                     {
                         _flee = FleeState.Fleeing; _fleeStartTime = Time.time;
