@@ -114,7 +114,7 @@ namespace SmarterAI
 
             new Harmony(GUID).PatchAll();
             Bootstrap.Ensure();
-            Logger.LogInfo("Tactics " + Version + " loaded.");
+            Logger.LogInfo(Name + " " + Version + " loaded.");
         }
 
         public static void Dbg(string msg) { if (DebugLog != null && DebugLog.Value) Log.LogInfo(msg); }
