@@ -1,4 +1,3 @@
-using System;
 using Landfall.TABS;
 
 namespace SmarterAI

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Landfall.TABS;
 using Landfall.TABS.AI;
 using UnityEngine;
 
